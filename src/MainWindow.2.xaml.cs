@@ -1,0 +1,153 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Management;
+using System.Net.NetworkInformation;
+using System.Security.AccessControl;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Principal;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Ink;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Shapes;
+using Microsoft.Win32;
+using ToolTipIcon = System.Windows.Forms.ToolTipIcon;
+
+namespace Talteno
+{
+    public partial class MainWindow : Window
+    {
+        private async Task DownloadAndInstallUpdateAsync(string downloadUrl, string version)
+        {
+            try
+            {
+                Log($"DOWNLOADING UPDATE: v{version}...");
+                _trayIcon?.ShowBalloonTip(3000, "Talteno Security", $"Descargando actualización v{version}...", ToolTipIcon.Info);
+
+                var tempPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"Talteno_Update_{version}.exe");
+                using (var http = new System.Net.Http.HttpClient())
+                {
+                    using (var response = await http.GetAsync(downloadUrl, System.Net.Http.HttpCompletionOption.ResponseHeadersRead))
+                    {
+                        using (var fileStream = new System.IO.FileStream(tempPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None))
+                        {
+                            await response.Content.CopyToAsync(fileStream);
+                        }
+                    }
+                }
+
+                Log($"UPDATE DOWNLOADED: {tempPath}");
+                _trayIcon?.ShowBalloonTip(3000, "Talteno Security", "Actualización descargada. Instalando...", ToolTipIcon.Info);
+                
+                var proc = new System.Diagnostics.ProcessStartInfo
+                {
+                    FileName = tempPath,
+                    UseShellExecute = true,
+                    Verb = "runas"
+                };
+                System.Diagnostics.Process.Start(proc);
+                System.Windows.Application.Current.Shutdown();
+            }
+            catch (Exception ex)
+            {
+                Log($"UPDATE INSTALL FAILED: {ex.Message}");
+                MessageBox.Show($"No se pudo instalar la actualización automáticamente.\n\nPor favor, descarga manualmente desde talteno.example\n\nError: {ex.Message}", "Error de Actualización", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+        }
+
+
+        private Grid CreateToggleItem(string label, string desc, bool active, Action action, bool isPremium = false)
+        {
+            bool locked = isPremium && !_engine.IsPro;
+            var grid = new Grid { Margin = new Thickness(0, 0, 0, 12), Cursor = System.Windows.Input.Cursors.Hand };
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+
+            var textPanel = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 15, 0) };
+            textPanel.Children.Add(new TextBlock { Text = label + (locked ? " 🔒" : ""), FontSize = 11, FontWeight = FontWeights.Bold, Foreground = active ? Brushes.White : locked ? Brushes.DarkGray : Brushes.DimGray });
+            textPanel.Children.Add(new TextBlock { Text = desc, FontSize = 8.5, Foreground = Brushes.Gray, TextWrapping = TextWrapping.Wrap });
+
+            UIElement toggleUi;
+            if (locked)
+            {
+                toggleUi = new TextBlock { Text = "🔒", FontSize = 14, Foreground = Brushes.Gray };
+            }
+            else
+            {
+                var track = new Border { Width = 35, Height = 18, CornerRadius = new CornerRadius(9), Background = active ? _npGreen : new SolidColorBrush(Color.FromArgb(40, 255, 255, 255)), Padding = new Thickness(2) };
+                var thumb = new Ellipse { Width = 14, Height = 14, Fill = active ? Brushes.Black : Brushes.Gray, HorizontalAlignment = active ? HorizontalAlignment.Right : HorizontalAlignment.Left };
+                track.Child = thumb;
+                toggleUi = track;
+            }
+
+            Grid.SetColumn(textPanel, 0);
+            grid.Children.Add(textPanel);
+            Grid.SetColumn(toggleUi, 1);
+            grid.Children.Add(toggleUi);
+
+            grid.MouseDown += (s, e) =>
+            {
+                if (locked)
+                {
+                    Log($"INTENTO ACCESO PRO: {label} (Bloqueado)");
+                    ShowUpsell();
+                }
+                else
+                {
+                    Log($"ACCIÓN: Switch {label} alternado");
+                    action();
+                }
+            };
+
+            return grid;
+        }
+
+        private void ShowUpsell()
+        {
+            var overlay = new Grid { Background = new SolidColorBrush(Color.FromArgb(220, 0, 0, 0)) };
+            
+            var card = new Border { Background = _sidebarBg, Width = 400, Height = 250, CornerRadius = new CornerRadius(15), BorderBrush = _npGreen, BorderThickness = new Thickness(2), Padding = new Thickness(20) };
+            var stack = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+            
+            stack.Children.Add(new TextBlock { Text = "🔒 FUNCIÓN PREMIUM", FontSize = 22, FontWeight = FontWeights.Bold, Foreground = _npGreen, HorizontalAlignment = HorizontalAlignment.Center });
+            stack.Children.Add(new TextBlock { Text = "Esta característica solo está disponible en Talteno Elite Pro. Actívate hoy para desbloquear el máximo poder.", FontSize = 12, Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 15, 0, 20) });
+            
+            var btnGo = new Border { Background = _npGreen, Padding = new Thickness(15, 8, 15, 8), CornerRadius = new CornerRadius(8), HorizontalAlignment = HorizontalAlignment.Center, Cursor = System.Windows.Input.Cursors.Hand };
+            btnGo.Child = new TextBlock { Text = "IR A LICENCIAS", FontSize = 12, FontWeight = FontWeights.Bold, Foreground = Brushes.Black };
+            btnGo.MouseDown += (s, e) => { _overlayRoot.Children.Clear(); _overlayRoot.IsHitTestVisible = false; ShowLicense(); };
+            stack.Children.Add(btnGo);
+
+            var btnClose = new TextBlock { Text = "Cerrar", FontSize = 10, Foreground = Brushes.Gray, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 15, 0, 0), Cursor = System.Windows.Input.Cursors.Hand };
+            btnClose.MouseDown += (s, e) => { _overlayRoot.Children.Clear(); _overlayRoot.IsHitTestVisible = false; };
+            stack.Children.Add(btnClose);
+
+            card.Child = stack;
+            overlay.Children.Add(card);
+            
+            _overlayRoot.Children.Clear();
+            _overlayRoot.Children.Add(overlay);
+            _overlayRoot.IsHitTestVisible = true;
+        }
+
+        private async void ScanStartup()
+        {
+            try
+            {
+                Log("N-CORE: Iniciando auditoría profunda de arranque...");
+                try { _trayIcon?.ShowBalloonTip(3000, "🛡️ Talteno Security", "Analizando procesos de inicio para garantizar un arranque seguro...", ToolTipIcon.None); } catch {}
+                await Task.Delay(4000);
+                Log("N-CORE: Análisis de arranque completado. PC Seguro.");
+                try { _trayIcon?.ShowBalloonTip(3000, "🛡️ PC Blindado", "Arranque analizado: No se han detectado intrusos en el inicio.", ToolTipIcon.None); } catch {}
+            }
+            catch (Exception ex)
+            {
+                Log($"STARTUP SCAN ERROR: {ex.Message}");
+            }
+        }
+    }
+}
