@@ -134,6 +134,47 @@ namespace Talteno
             _overlayRoot.IsHitTestVisible = true;
         }
 
+        private void ShowThreatDecision(ThreatItem th)
+        {
+            // Threats can arrive several at once, so each card is stacked on top of the others and
+            // removes only itself.
+            var overlay = new Grid { Background = new SolidColorBrush(Color.FromArgb(220, 0, 0, 0)) };
+
+            var card = new Border { Background = _sidebarBg, Width = 460, Height = 270, CornerRadius = new CornerRadius(15), BorderBrush = Brushes.OrangeRed, BorderThickness = new Thickness(2), Padding = new Thickness(20) };
+            var stack = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+
+            stack.Children.Add(new TextBlock { Text = "⚠️ AMENAZA DETECTADA", FontSize = 22, FontWeight = FontWeights.Bold, Foreground = Brushes.OrangeRed, HorizontalAlignment = HorizontalAlignment.Center });
+            stack.Children.Add(new TextBlock { Text = th.Name, FontSize = 16, FontWeight = FontWeights.Black, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 15, 0, 0) });
+            stack.Children.Add(new TextBlock { Text = th.Path, FontSize = 11, Foreground = Brushes.Gray, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 5, 0, 20) });
+
+            Action close = () => { _overlayRoot.Children.Remove(overlay); _overlayRoot.IsHitTestVisible = _overlayRoot.Children.Count > 0; _scanHits.Remove(th); };
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
+            buttons.Children.Add(CreateActionButton("AISLAR", _npGreen, Brushes.Black, () =>
+            {
+                close();
+                if (_engine.Quarantine(th)) Log($"CUARENTENA: {th.Name} aislado ({th.Path})");
+                else { Log($"CUARENTENA ERROR: No se pudo aislar {th.Path}"); ShowAlert("ERROR", "No se pudo mover el archivo a la cuarentena: " + th.Path, false); }
+            }));
+            buttons.Children.Add(CreateActionButton("IGNORAR", new SolidColorBrush(Color.FromArgb(20, 255, 255, 255)), Brushes.White, () =>
+            {
+                close();
+                Log($"AMENAZA IGNORADA: {th.Name} ({th.Path})");
+            }));
+            stack.Children.Add(buttons);
+
+            card.Child = stack;
+            overlay.Children.Add(card);
+
+            _overlayRoot.Children.Add(overlay);
+            _overlayRoot.IsHitTestVisible = true;
+            try { _trayIcon?.ShowBalloonTip(5000, "⚠️ Talteno Security", $"Amenaza detectada: {th.Name}", ToolTipIcon.Warning); } catch {}
+        }
+
+        private void ShowAlert(string title, string message, bool success)
+        {
+            MessageBox.Show(message, title, MessageBoxButton.OK, success ? MessageBoxImage.Information : MessageBoxImage.Warning);
+        }
+
         private async void ScanStartup()
         {
             try

@@ -48,6 +48,24 @@ namespace Talteno
             return b;
         }
 
+        Border CreateActionButton(string text, Brush bg, Brush fg, Action a)
+        {
+            var b = new Border { Background = bg, Padding = new Thickness(20,10,20,10), CornerRadius = new CornerRadius(8), Margin = new Thickness(0,0,10,0), Cursor = Cursors.Hand, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center };
+            b.Child = new TextBlock { Text = text, FontSize = 12, FontWeight = FontWeights.Bold, Foreground = fg, HorizontalAlignment = HorizontalAlignment.Center };
+            SetPushEffect(b);
+            b.MouseDown += (s, e) => a();
+            return b;
+        }
+
+        void SetPushEffect(Border b)
+        {
+            var scale = new ScaleTransform(1, 1);
+            b.RenderTransform = scale; b.RenderTransformOrigin = new Point(0.5, 0.5);
+            b.MouseDown += (s, e) => { scale.ScaleX = scale.ScaleY = 0.95; };
+            b.MouseUp += (s, e) => { scale.ScaleX = scale.ScaleY = 1; };
+            b.MouseLeave += (s, e) => { scale.ScaleX = scale.ScaleY = 1; };
+        }
+
         public Border CreateHelpItem(string title, string desc)
         {
             var b = new Border { Background = new SolidColorBrush(Color.FromArgb(10,255,255,255)), Padding = new Thickness(20), CornerRadius = new CornerRadius(10), Margin = new Thickness(0,0,0,10) };
@@ -93,6 +111,235 @@ namespace Talteno
             grid.Children.Add(scroll);
             
             _contentArea.Content = grid;
+        }
+
+        // Every screen is rebuilt whole from state; the monitor finds some of them by grid name.
+        void ShowScreen(string name, string title, string subtitle, UIElement body, Brush titleBrush = null)
+        {
+            var grid = new Grid { Margin = new Thickness(60), Name = name };
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+
+            var head = new StackPanel();
+            head.Children.Add(new TextBlock { Text = title, FontSize = 44, FontWeight = FontWeights.Black, Foreground = titleBrush ?? _npGreen });
+            head.Children.Add(new TextBlock { Text = subtitle, FontSize = 14, Foreground = Brushes.Gray, Margin = new Thickness(0,10,0,40) });
+            grid.Children.Add(head);
+
+            Grid.SetRow(body, 1);
+            grid.Children.Add(body);
+            _contentArea.Content = grid;
+        }
+
+        private void ShowDashboard()
+        {
+            bool scanning = _scanTimer.IsEnabled;
+            Brush accent = !scanning && _scanHits.Count > 0 ? Brushes.OrangeRed : _npGreen;
+            string status = scanning ? L10n.Get("STAT_SCANNING") : _scanHits.Count > 0 ? L10n.Get("STAT_RISK") : L10n.Get("STAT_PROTECTED");
+
+            var body = new StackPanel();
+            var top = new StackPanel { Orientation = Orientation.Horizontal };
+
+            // ANILLO DE PROGRESO
+            var ring = new Grid { Width = 200, Height = 200, Margin = new Thickness(0,0,40,0) };
+            ring.Children.Add(new Ellipse { Stroke = _glassBorder, StrokeThickness = 10 });
+            ring.Children.Add(new System.Windows.Shapes.Path { Data = CalculateArc(100, 100, 95, _scanProgress), Stroke = accent, StrokeThickness = 10, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round });
+            ring.Children.Add(new TextBlock { Text = $"{_scanProgress:0}%", FontSize = 36, FontWeight = FontWeights.Black, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center });
+            top.Children.Add(ring);
+
+            var side = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+            side.Children.Add(new TextBlock { Text = _currFile, FontSize = 11, Foreground = Brushes.Gray, Width = 520, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0,0,0,15) });
+            side.Children.Add(CreateActionButton(L10n.Get("BTN_SCAN"), _npGreen, Brushes.Black, StartQuickScan));
+            var cards = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0,25,0,0) };
+            cards.Children.Add(CreateResourceCard(L10n.Get("DASH_THREATS_BLOCKED").ToUpper(), _engine.IntrusionsBlocked.ToString(), _npGreen, "Archivos aislados en cuarentena"));
+            cards.Children.Add(CreateResourceCard(L10n.Get("DASH_LAST_SCAN").ToUpper(), _engine.LastScan == DateTime.MinValue ? "—" : _engine.LastScan.ToString("dd/MM HH:mm"), Brushes.White, "Análisis programado cada 24 h"));
+            side.Children.Add(cards);
+            top.Children.Add(side);
+            body.Children.Add(top);
+
+            // REGISTRO DE ACTIVIDAD
+            var logBox = new Border { Background = _sidebarBg, Margin = new Thickness(0,30,0,0), Padding = new Thickness(20), CornerRadius = new CornerRadius(15), BorderBrush = _glassBorder, BorderThickness = new Thickness(1) };
+            var logStack = new StackPanel();
+            foreach (string line in _logs)
+                logStack.Children.Add(new TextBlock { Text = line, FontSize = 11, Foreground = Brushes.DarkGray, FontFamily = new FontFamily("Consolas"), Margin = new Thickness(0,2,0,2) });
+            logBox.Child = logStack;
+            body.Children.Add(logBox);
+
+            ShowScreen("DashboardGrid", status, L10n.Get("DASH_STATUS_TITLE") + " · " + L10n.Get("STAT_ACTIVE"), body, accent);
+        }
+
+        private void StartQuickScan()
+        {
+            if (_scanTimer.IsEnabled) return;
+            _scanFiles = _engine.ScanFolders.Where(Directory.Exists).SelectMany(_engine.ListFiles).ToList();
+            _scanIndex = 0; _scanFound = 0; _scanProgress = 0;
+            _scanHits.Clear();
+            _scanTimer.Start();
+            Log($"N-CORE: Análisis rápido iniciado ({_scanFiles.Count} archivos en Escritorio y Descargas).");
+        }
+
+        // One file per _scanTimer tick, so the UI stays responsive during the quick scan.
+        private void ScanNextFile()
+        {
+            if (_scanIndex >= _scanFiles.Count)
+            {
+                _scanTimer.Stop();
+                _scanProgress = 100;
+                _engine.LastScan = DateTime.Now;
+                _engine.SaveGhostData();
+                Log($"N-CORE: Análisis rápido completado. {_scanFiles.Count} archivos, {_scanFound} amenazas.");
+                return;
+            }
+            _currFile = _scanFiles[_scanIndex++];
+            _scanProgress = _scanIndex * 100.0 / _scanFiles.Count;
+            ThreatItem th = _engine.ScanFile(_currFile);
+            if (th != null) { _scanFound++; _scanHits.Add(th); ShowThreatDecision(th); }
+        }
+
+        private void ShowPrivacy()
+        {
+            var sp = new StackPanel { Width = 520, HorizontalAlignment = HorizontalAlignment.Left };
+            var profiles = new[]
+            {
+                ("N-DNS RÁPIDO", "1.1.1.1", "1.0.0.1", "Resolución DNS privada y de baja latencia.", false),
+                ("N-DNS SEGURO", "9.9.9.9", "149.112.112.112", "Bloquea dominios de malware y phishing.", false),
+                ("N-DNS ANTI-ADS", "94.140.14.14", "94.140.15.15", "Filtrado global de publicidad y rastreadores.", true)
+            };
+            foreach (var (name, primary, secondary, desc, premium) in profiles)
+                sp.Children.Add(CreateToggleItem(name, $"{primary} · {desc}", _engine.DnsProfile == name, () => ApplyDNSWithUI(primary, secondary, name), premium));
+            ShowScreen("PrivacyGrid", "N-DNS SHIELD", "Cambia los servidores DNS de Windows para blindar tu navegación.", sp);
+        }
+
+        private void ShowTools()
+        {
+            var wrap = new WrapPanel();
+            wrap.Children.Add(CreateEliteCard("CONTEXT MENU", "Añade 'Analizar con Talteno' al clic derecho de Windows.", () =>
+            {
+                try
+                {
+                    string exe = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
+                    using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Classes\*\shell\Talteno"))
+                    {
+                        key.SetValue("", "Analizar con Talteno");
+                        using (var cmd = key.CreateSubKey("command")) cmd.SetValue("", $"\"{exe}\" \"%1\"");
+                    }
+                    Log("CONTEXT MENU: 'Analizar con Talteno' integrado en el Explorador.");
+                    ShowAlert("CONTEXT MENU", "Haz clic derecho sobre cualquier archivo y elige 'Analizar con Talteno'.", true);
+                }
+                catch (Exception ex) { ShowAlert("ERROR", "No se pudo registrar el menú contextual. " + ex.Message, false); }
+            }, true));
+            wrap.Children.Add(CreateEliteCard("NET SCAN", "Auditoría de red WiFi para detectar intrusos conectados.", () =>
+            {
+                var devices = _engine.ScanNetwork();
+                Log($"NET SCAN: {devices.Count} dispositivos detectados en la red local.");
+                ShowAlert("NET SCAN", $"Dispositivos conectados a tu red: {devices.Count}\n\n" + string.Join("\n", devices), true);
+            }, true));
+            wrap.Children.Add(CreateEliteCard(L10n.Get("BTN_FEEDBACK"), "Reporta errores o sugerencias al equipo de Talteno.", ShowFeedbackDialog));
+            ShowScreen("ToolsGrid", "N-TOOLS ELITE", "Herramientas avanzadas de auditoría e integración con Windows.", wrap);
+        }
+
+        private void ShowFirewall()
+        {
+            var body = new Grid();
+            body.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            body.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+
+            var cards = new WrapPanel { Margin = new Thickness(0,0,0,20) };
+            cards.Children.Add(CreateResourceCard("CONEXIONES ACTIVAS", _engine.ActiveConnections.Length.ToString(), _npGreen, "Sesiones TCP vigiladas"));
+            cards.Children.Add(CreateResourceCard("PAQUETES ANALIZADOS", _engine.PacketsAnalyzed.ToString("N0"), Brushes.White, "Tráfico entrante inspeccionado"));
+            cards.Children.Add(CreateResourceCard(L10n.Get("DASH_THREATS_BLOCKED").ToUpper(), _engine.IntrusionsBlocked.ToString(), Brushes.OrangeRed, "Intrusiones bloqueadas"));
+            body.Children.Add(cards);
+
+            var list = new StackPanel();
+            foreach (var c in _engine.ActiveConnections)
+                list.Children.Add(new TextBlock { Text = $"{c.LocalEndPoint}  →  {c.RemoteEndPoint}   [{c.State}]", FontSize = 11, Foreground = Brushes.DarkGray, FontFamily = new FontFamily("Consolas"), Margin = new Thickness(0,2,0,2) });
+            var scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = list };
+            Grid.SetRow(scroll, 1);
+            body.Children.Add(scroll);
+
+            ShowScreen("FirewallGrid", "N-FIREWALL PERIMETRAL", "Conexiones TCP activas de tu PC, analizadas en tiempo real.", body);
+        }
+
+        private void ShowOptimizer()
+        {
+            var sp = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Top };
+            sp.Children.Add(CreateResourceCard("MEMORIA RAM EN USO", $"{_engine.RamUsedMB:N0} MB", _npGreen, $"de {_engine.RamTotalMB:N0} MB disponibles"));
+            sp.Children.Add(CreateActionButton("LIBERAR MEMORIA", _npGreen, Brushes.Black, () =>
+            {
+                long before = _engine.RamUsedMB;
+                foreach (var p in System.Diagnostics.Process.GetProcesses())
+                    using (p) { try { EmptyWorkingSet(p.Handle); } catch { } }
+                _engine.UpdateSystemStats();
+                long freed = Math.Max(0, before - _engine.RamUsedMB);
+                Log($"OPTIMIZER: {freed} MB de RAM liberados.");
+                ShowAlert("MEMORIA OPTIMIZADA", $"Se han liberado {freed} MB de memoria RAM.", true);
+                ShowOptimizer();
+            }));
+            ShowScreen("OptimizerGrid", "N-OPTIMIZER", "Libera la memoria que los procesos en segundo plano retienen.", sp);
+        }
+
+        private void ShowQuarantine()
+        {
+            var sp = new StackPanel();
+            if (_engine.IsolatedThreats.Count == 0)
+                sp.Children.Add(new TextBlock { Text = "La cuarentena está vacía: no hay amenazas aisladas.", FontSize = 14, Foreground = Brushes.DimGray });
+            foreach (ThreatItem th in _engine.IsolatedThreats.ToList())
+            {
+                var row = new Border { Background = new SolidColorBrush(Color.FromArgb(10,255,255,255)), Padding = new Thickness(20), CornerRadius = new CornerRadius(10), Margin = new Thickness(0,0,0,10), BorderBrush = _glassBorder, BorderThickness = new Thickness(1) };
+                var g = new Grid();
+                g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                var info = new StackPanel();
+                info.Children.Add(new TextBlock { Text = th.Name, FontWeight = FontWeights.Bold, Foreground = Brushes.OrangeRed, FontSize = 14 });
+                info.Children.Add(new TextBlock { Text = th.Path, FontSize = 11, Foreground = Brushes.DarkGray, TextTrimming = TextTrimming.CharacterEllipsis });
+                info.Children.Add(new TextBlock { Text = "Detectado: " + th.DetectionDate.ToString("dd/MM/yyyy HH:mm"), FontSize = 10, Foreground = Brushes.DimGray });
+                g.Children.Add(info);
+                var actions = new StackPanel { Orientation = Orientation.Horizontal };
+                actions.Children.Add(CreateActionButton("RESTAURAR", new SolidColorBrush(Color.FromArgb(20,255,255,255)), Brushes.White, () =>
+                {
+                    try { _engine.Restore(th); Log($"CUARENTENA: {th.Name} restaurado en {th.Path}"); }
+                    catch (Exception ex) { Log("CUARENTENA ERROR: " + ex.Message); }
+                    ShowQuarantine();
+                }));
+                actions.Children.Add(CreateActionButton("ELIMINAR", Brushes.OrangeRed, Brushes.White, () =>
+                {
+                    _engine.DeleteThreat(th);
+                    Log($"CUARENTENA: {th.Name} eliminado definitivamente.");
+                    ShowQuarantine();
+                }));
+                Grid.SetColumn(actions, 1);
+                g.Children.Add(actions);
+                row.Child = g;
+                sp.Children.Add(row);
+            }
+            ShowScreen("QuarantineGrid", "N-CUARENTENA", "Archivos aislados por N-CORE. Restáuralos o elimínalos definitivamente.", new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = sp });
+        }
+
+        private void ShowLicense()
+        {
+            var sp = new StackPanel { Width = 560, HorizontalAlignment = HorizontalAlignment.Left };
+            var status = new Border { Background = _sidebarBg, Padding = new Thickness(25), CornerRadius = new CornerRadius(15), BorderBrush = _engine.IsPro ? Brushes.Gold : _glassBorder, BorderThickness = new Thickness(1), Margin = new Thickness(0,0,0,25) };
+            var st = new StackPanel();
+            st.Children.Add(new TextBlock { Text = _engine.IsPro ? "TALTENO GOLD ⭐" : "TALTENO BASIC", FontSize = 24, FontWeight = FontWeights.Black, Foreground = _engine.IsPro ? Brushes.Gold : Brushes.White });
+            st.Children.Add(new TextBlock { Text = _engine.IsPro ? $"Titular: {_engine.LicenseUser} · Válida hasta {_engine.LicenseExpiry:dd/MM/yyyy}" : "Protección esencial. Las funciones Elite Pro están bloqueadas.", FontSize = 12, Foreground = Brushes.Gray, Margin = new Thickness(0,5,0,0) });
+            st.Children.Add(new TextBlock { Text = "ID DE DISPOSITIVO: " + _engine.DeviceID, FontSize = 10, Foreground = Brushes.DimGray, Margin = new Thickness(0,10,0,0) });
+            status.Child = st;
+            sp.Children.Add(status);
+
+            sp.Children.Add(new TextBlock { Text = L10n.Get("DESC_LICENSE_KEY"), FontSize = 12, Foreground = Brushes.Gray, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0,0,0,10) });
+            var txtKey = new TextBox { Height = 40, FontSize = 14, Background = Brushes.Black, Foreground = Brushes.White, BorderBrush = _glassBorder, BorderThickness = new Thickness(1), Padding = new Thickness(10,8,10,8), Margin = new Thickness(0,0,0,15) };
+            sp.Children.Add(txtKey);
+
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal };
+            Border btnActivate = null;
+            btnActivate = CreateActionButton(L10n.Get("BTN_ACTIVATE"), _npGreen, Brushes.Black, () => ActivateLicenseAsync(txtKey.Text.Trim(), (TextBlock)btnActivate.Child));
+            buttons.Children.Add(btnActivate);
+            buttons.Children.Add(CreateActionButton(L10n.Get("BTN_BUY_GOLD"), Brushes.Gold, Brushes.Black, () =>
+            {
+                try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(L10n.Get("URL_BUY_GOLD")) { UseShellExecute = true }); } catch { }
+            }));
+            sp.Children.Add(buttons);
+
+            ShowScreen("LicenseGrid", "N-LICENCIA", "Estado de tu suscripción y activación de Talteno Gold.", sp);
         }
 
         Geometry CalculateArc(double cx, double cy, double r, double p)

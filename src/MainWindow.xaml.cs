@@ -47,6 +47,9 @@ namespace Talteno
         private List<string> _logs = new List<string>();
         private double _scanProgress = 0;
         private List<ThreatItem> _scanHits = new List<ThreatItem>();
+        private List<string> _scanFiles = new List<string>();
+        private int _scanIndex = 0;
+        private int _scanFound = 0;
         private int _uiTick = 0;
         private DispatcherTimer _scanTimer = new DispatcherTimer();
         private DispatcherTimer _monitorTimer = new DispatcherTimer();
@@ -77,6 +80,8 @@ namespace Talteno
 
             BuildLayout();
             InitializeMonitor();
+            _scanTimer.Interval = TimeSpan.FromMilliseconds(10);
+            _scanTimer.Tick += (s, e) => ScanNextFile();
             CheckLicenseStatusAsync();
             // Queued at Loaded priority, so InitializeSystem runs once the dispatcher reaches that
             // priority, not inline with the rest of the constructor.
@@ -91,7 +96,7 @@ namespace Talteno
                 new System.Windows.Interop.WindowInteropHelper(this).EnsureHandle();
                 this.Visibility = Visibility.Hidden;
                 this.ShowInTaskbar = false;
-                RunStartupScan();
+                ScanStartup();
             }
             else
             {
@@ -107,6 +112,14 @@ namespace Talteno
                     Log($"CENTINELA: Vigilancia activa detectó riesgo en {th.Path}");
                 });
             };
+
+            // "Analizar con Talteno" (menú contextual) pasa la ruta del archivo como argumento.
+            foreach (string file in (args ?? new string[0]).Where(File.Exists))
+            {
+                ThreatItem th = _engine.ScanFile(file);
+                if (th != null) ShowThreatDecision(th);
+                else ShowAlert("ARCHIVO LIMPIO", $"N-CORE no ha detectado amenazas en {file}.", true);
+            }
 
             // Informar al usuario que la vigilancia está activa
             Log("N-CORE V20.0: USB Sentinel Operativo y Vigilando Puertos.");
@@ -149,6 +162,34 @@ namespace Talteno
                 }
             }
             catch { }
+        }
+
+        private async void ActivateLicenseAsync(string key, TextBlock label)
+        {
+            // Only a reply whose success is true upgrades to Gold; anything else, network errors
+            // included, leaves the licence state as it was.
+            label.Text = L10n.Get("BTN_ACTIVATING");
+            try
+            {
+                var body = new StringContent(JsonConvert.SerializeObject(new { key, deviceId = _engine.DeviceID }), System.Text.Encoding.UTF8, "application/json");
+                var response = await _http.PostAsync("https://api.licensing.example/api/v1/license/activate", body);
+                dynamic data = JsonConvert.DeserializeObject(await response.Content.ReadAsStringAsync());
+                if (data?.success == true)
+                {
+                    DateTime expiry = DateTime.Parse(data.expiresAt.ToString());
+                    _engine.IsPro = true;
+                    _engine.LicenseUser = data.user?.ToString();
+                    _engine.LicenseExpiry = expiry;
+                    _engine.SaveGhostData();
+                    Log($"LICENSE: Talteno Gold activado para {_engine.LicenseUser}.");
+                    ShowAlert("TALTENO GOLD", L10n.Get("MSG_SUCCESS_PRO"), true);
+                    ShowLicense();
+                    return;
+                }
+            }
+            catch { }
+            label.Text = L10n.Get("BTN_ACTIVATE");
+            ShowAlert("ERROR", L10n.Get("MSG_ERROR_LICENSE"), false);
         }
 
         protected override void OnSourceInitialized(EventArgs e)
