@@ -132,9 +132,9 @@ namespace Talteno
 
         private void ShowDashboard()
         {
-            bool scanning = _scanTimer.IsEnabled;
-            Brush accent = !scanning && _scanHits.Count > 0 ? Brushes.OrangeRed : _npGreen;
-            string status = scanning ? L10n.Get("STAT_SCANNING") : _scanHits.Count > 0 ? L10n.Get("STAT_RISK") : L10n.Get("STAT_PROTECTED");
+            bool scanning = _scanTimer.IsEnabled, risk = !scanning && _scanHits.Count > 0;
+            Brush accent = risk ? Brushes.OrangeRed : _npGreen;
+            string status = L10n.Get(scanning ? "STAT_SCANNING" : risk ? "STAT_RISK" : "STAT_PROTECTED");
 
             var body = new StackPanel();
             var top = new StackPanel { Orientation = Orientation.Horizontal };
