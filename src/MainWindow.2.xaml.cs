@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Management;
 using System.Net.NetworkInformation;
+using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -22,6 +23,33 @@ namespace Talteno
 {
     public partial class MainWindow : Window
     {
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)] static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid action, WinTrustData data);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        class WinTrustFileInfo { public int cbStruct = Marshal.SizeOf<WinTrustFileInfo>(); public string filePath; public IntPtr hFile, knownSubject; }
+
+        [StructLayout(LayoutKind.Sequential)]
+        class WinTrustData { public int cbStruct = Marshal.SizeOf<WinTrustData>(); public IntPtr policyCallbackData, sipClientData; public int uiChoice = 2, revocationChecks, unionChoice = 1; public IntPtr fileInfo; public int stateAction; public IntPtr stateData, urlReference; public int provFlags, uiContext; public IntPtr signatureSettings; }
+
+        /// <summary>
+        /// True when WinVerifyTrust accepts the file's Authenticode signature (contents and chain)
+        /// and its signer is the publisher that signed this program.
+        /// </summary>
+        private static bool IsSignedByOurPublisher(string file)
+        {
+            var info = new WinTrustFileInfo { filePath = file };
+            IntPtr pInfo = Marshal.AllocHGlobal(info.cbStruct);
+            Marshal.StructureToPtr(info, pInfo, false);
+            int trust = WinVerifyTrust(IntPtr.Zero, new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"), new WinTrustData { fileInfo = pInfo });
+            Marshal.DestroyStructure<WinTrustFileInfo>(pInfo);
+            Marshal.FreeHGlobal(pInfo);
+            string exe = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
+            // X509CertificateLoader has no way to read the signer out of a signed file.
+#pragma warning disable SYSLIB0057
+            return trust == 0 && X509Certificate.CreateFromSignedFile(file).Subject == X509Certificate.CreateFromSignedFile(exe).Subject;
+#pragma warning restore SYSLIB0057
+        }
+
         private async Task DownloadAndInstallUpdateAsync(string downloadUrl, string version)
         {
             try
@@ -34,6 +62,7 @@ namespace Talteno
                 {
                     using (var response = await http.GetAsync(downloadUrl, System.Net.Http.HttpCompletionOption.ResponseHeadersRead))
                     {
+                        response.EnsureSuccessStatusCode();
                         using (var fileStream = new System.IO.FileStream(tempPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None))
                         {
                             await response.Content.CopyToAsync(fileStream);
@@ -42,6 +71,9 @@ namespace Talteno
                 }
 
                 Log($"UPDATE DOWNLOADED: {tempPath}");
+                // The installer runs elevated, so only one signed by Talteno's own publisher is started.
+                if (!IsSignedByOurPublisher(tempPath))
+                    throw new CryptographicException("La actualización descargada no lleva una firma digital válida de Talteno.");
                 _trayIcon?.ShowBalloonTip(3000, "Talteno Security", "Actualización descargada. Instalando...", ToolTipIcon.Info);
                 
                 var proc = new System.Diagnostics.ProcessStartInfo
