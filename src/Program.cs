@@ -110,20 +110,14 @@ namespace Talteno
       _monitorTimer.Interval = TimeSpan.FromSeconds(1);
       _monitorTimer.Tick += (s, e) =>
       {
-        // A minimized window skips everything below, including stats, the scheduler and the
-        // startup-task check, not just the redraw.
-        if (this.WindowState == System.Windows.WindowState.Minimized)
-          return;
-
         _engine.UpdateSystemStats();
         _engine.CheckScheduler();
 
         // Auto-sistema: re-check task existence cada 30 min sin tapa
         if (DateTime.Now.Second == 0 && DateTime.Now.Minute % 30 == 0)
         {
-          // The 1-second timer only hits second 0 if a tick lands in it, so this can be skipped,
-          // and it never runs while minimized. It runs on the thread pool to keep the tick from
-          // blocking the UI thread.
+          // The 1-second timer only hits second 0 if a tick lands in it, so this can be skipped.
+          // It runs on the thread pool to keep the tick from blocking the UI thread.
           System.Threading.Tasks.Task.Run(() => Program.EnsureStartupTask());
         }
 
@@ -137,6 +131,11 @@ namespace Talteno
         
         _uiTick++;
         
+        // A minimized window skips only the redraw below; stats, the scheduler and the
+        // startup-task check above keep running.
+        if (this.WindowState == System.Windows.WindowState.Minimized)
+          return;
+
         // Refresca vistas dinámicas cada 3s para no matar el hilo
         var activeContent = _contentArea.Content as Grid;
         if (activeContent != null)
