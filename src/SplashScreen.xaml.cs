@@ -27,6 +27,8 @@ namespace Talteno
                 CloseSplash();
             };
             timer.Start();
+            // Closing by the button first must not leave the timer to close the window again.
+            Closed += (s, e) => timer.Stop();
         }
 
         private void EnableNightGuard_Click(object sender, MouseButtonEventArgs e)
