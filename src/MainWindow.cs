@@ -366,11 +366,12 @@ namespace Talteno
 
             var btnSend = new Border { Background = _npGreen, Height = 45, CornerRadius = new CornerRadius(6), Margin = new Thickness(0,20,0,0), Cursor = Cursors.Hand };
             btnSend.Child = new TextBlock { Text = "ENVIAR REPORTE", FontSize = 14, FontWeight = FontWeights.Bold, Foreground = Brushes.Black, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-            btnSend.MouseDown += (s, e) => 
+            btnSend.MouseDown += async (s, e) => 
             {
                 try
                 {
-                    SendTelemetryAsync(txtInput.Text); // LLAMADA AL CLOUD
+                    // The dialog stays open with the text when the report doesn't reach the server.
+                    if (!await SendTelemetryAsync(txtInput.Text)) { ShowAlert("ERROR", "No se pudo enviar el reporte. Comprueba tu conexión e inténtalo de nuevo.", false); return; } // LLAMADA AL CLOUD
                     ShowAlert("FEEDBACK ENVIADO", "Gracias. Tu reporte ha sido enviado directamente al equipo de ingeniería de Talteno.", true);
                     _overlayRoot.Children.Clear(); _overlayRoot.IsHitTestVisible = false;
                 }
@@ -390,12 +391,13 @@ namespace Talteno
         {
             ShowAlert("CONFIGURANDO N-DNS", "Aplicando protocolo de blindaje: " + n + "...", false);
             await Task.Delay(1200);
-            _engine.ApplyDNS(p, s, n);
-            ShowAlert("CONEXIÓN BLINDADA", "El perfil " + n + " ha sido activado con éxito. Tu rastro digital está ahora protegido.", true);
+            if (_engine.ApplyDNS(p, s, n))
+                ShowAlert("CONEXIÓN BLINDADA", "El perfil " + n + " ha sido activado con éxito. Tu rastro digital está ahora protegido.", true);
+            else ShowAlert("ERROR", "No se pudo activar el perfil " + n + ". Windows solo permite cambiar los DNS con permisos de administrador.", false);
             ShowPrivacy();
         }
 
-        async void SendTelemetryAsync(string userMessage)
+        async Task<bool> SendTelemetryAsync(string userMessage)
         {
             try {
                 Log("CLOUD: Sincronizando telemetría con service.example...");
@@ -403,7 +405,8 @@ namespace Talteno
                 var content = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
                 var res = await _http.PostAsync("https://service.example/api/telemetry", content);
                 if(res.IsSuccessStatusCode) Log("CLOUD: Reporte enviado con éxito."); else Log("CLOUD: Error de conexión (Local-Backup guardado).");
-            } catch { Log("CLOUD: Sin conexión. Backup generado."); }
+                return res.IsSuccessStatusCode;
+            } catch { Log("CLOUD: Sin conexión. Backup generado."); return false; }
         }
 
         async void CheckForUpdatesAsync()

@@ -183,20 +183,22 @@ namespace Talteno
         }
 
         // ── NETWORK ─────────────────────────────────────────────
-        public void ApplyDNS(string primary, string secondary, string name)
+        /// <summary>False when netsh is missing or refuses a change (it needs administrator rights); the profile is then not recorded.</summary>
+        public bool ApplyDNS(string primary, string secondary, string name)
         {
             try
             {
                 foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
                 {
                     if (ni.OperationalStatus != OperationalStatus.Up || ni.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
-                    RunHidden("netsh", $"interface ip set dns name=\"{ni.Name}\" static {primary}");
-                    RunHidden("netsh", $"interface ip add dns name=\"{ni.Name}\" {secondary} index=2");
+                    if (RunHidden("netsh", $"interface ip set dns name=\"{ni.Name}\" static {primary}") != 0) return false;
+                    if (RunHidden("netsh", $"interface ip add dns name=\"{ni.Name}\" {secondary} index=2") != 0) return false;
                 }
             }
-            catch { return; }
+            catch { return false; }
             DnsProfile = name;
             SaveGhostData();
+            return true;
         }
 
         public List<string> ScanNetwork()

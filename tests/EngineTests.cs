@@ -159,7 +159,7 @@ public class EngineTests : IDisposable
     }
 
     [Fact]
-    public void ApplyDNS_SetsBothServersOnEachUpInterface_OrKeepsProfileWithoutNetsh()
+    public void ApplyDNS_SetsBothServersOnEachUpInterface_OrKeepsProfileWhenNetshFails()
     {
         string stubs = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(stubs, "stubs"))) stubs = Path.GetDirectoryName(stubs);
@@ -168,14 +168,18 @@ public class EngineTests : IDisposable
         Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs") + ":" + _oldPath);
         var engine = new SecurityEngine();
 
-        engine.ApplyDNS("10.0.0.1", "10.0.0.2", "N-DNS SEGURO");
+        Assert.True(engine.ApplyDNS("10.0.0.1", "10.0.0.2", "N-DNS SEGURO"));
         Assert.Equal("N-DNS SEGURO", engine.DnsProfile);
         string[] lines = File.Exists(state) ? File.ReadAllLines(state) : new string[0];
         foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback))
             Assert.Contains(ni.Name + "=10.0.0.1 10.0.0.2", lines);
 
+        Environment.SetEnvironmentVariable("NETSH_STATE", null);
+        Assert.False(engine.ApplyDNS("10.0.0.5", "10.0.0.6", "N-DNS ANTI-ADS"));
+        Assert.Equal("N-DNS SEGURO", engine.DnsProfile);
+
         Environment.SetEnvironmentVariable("PATH", _home);
-        engine.ApplyDNS("10.0.0.3", "10.0.0.4", "N-DNS RÁPIDO");
+        Assert.False(engine.ApplyDNS("10.0.0.3", "10.0.0.4", "N-DNS RÁPIDO"));
         Assert.Equal("N-DNS SEGURO", engine.DnsProfile);
         Assert.Equal("N-DNS SEGURO", new SecurityEngine().DnsProfile);
     }
