@@ -33,7 +33,6 @@ namespace Talteno
         private StackPanel _sideStack = new StackPanel();
         private Grid _overlayRoot = new Grid();
         private SecurityEngine _engine = new SecurityEngine();
-        private Random _rng = new Random();
         private readonly HttpClient _http = new HttpClient();
         
         private const string _version = "V36.7-GOLD";
